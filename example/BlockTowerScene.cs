@@ -51,9 +51,9 @@ namespace VALRINIA.BlockTower.Example
                 Sky(20, 30, new Color(0.1f, 0.1f, 0.3f), new Color(0, 0, 0.1f))
             };
             gameManager.Props = new[] {
-                Prop("Cloud", 0, 8, PropSpawnSide.Random, 0),
-                Prop("Bird", 0, 30, PropSpawnSide.Left, 1),
-                Prop("Balloon", 5, 60, PropSpawnSide.Right, 0)
+                Prop("Bird", 0, 30, PropSpawnSide.Left, 1, 10),
+                Prop("Cloud", 0, 8, PropSpawnSide.Random, 0, 10),
+                Prop("Balloon", 15, 60, PropSpawnSide.Right, 0, 1)
             };
             gameManager.BlockSpawned = Particles("Block Spawned");
             gameManager.BlockGroundPlaced = Particles("Block Ground Placed");
@@ -77,7 +77,7 @@ namespace VALRINIA.BlockTower.Example
             blockCrane.HeightStart = 3;
             blockCrane.MinBottomBorder = 8;
             blockCrane.MaxTopBorder = 11;
-            blockCrane.BlockList = new[] { Block("Stone", 10, null), Block("Crystal", 20, new Vector3(0, 45, 0)), Block("Wood", 0, null) }.ToList();
+            blockCrane.BlockList = new[] { Block("Stone", 5, null), Block("Crystal", 10, new Vector3(0, 45, 0)), Block("Wood", 0, null) }.ToList();
             poolManager.PreSpawnAmount = 2;
             poolManager.PrespawnObject = blockCrane.BlockList.ToArray();
 
@@ -121,16 +121,19 @@ namespace VALRINIA.BlockTower.Example
             return block.transform;
         }
 
-        static Prop Prop(string name, float fromHeight, float toHeight, PropSpawnSide side, float moveSpeed)
+        static Prop Prop(string name, float fromHeight, float toHeight, PropSpawnSide side, float moveSpeed, int maxOccurrence)
         {
             Prop prop = Box(name, Vector3.one, null, Vector3.zero).AddComponent<Prop>();
             prop.FromHeight = fromHeight;
             prop.ToHeight = toHeight;
+            prop.PropMinDistance = 2;
+            prop.PropMaxDistance = 4;
             prop.propSpawnSide = side;
             prop.MinOffsetRange = 4;
             prop.MaxOffsetRange = 10;
             prop.FowardMoveSpeed = moveSpeed;
             prop.RandomDirection = moveSpeed > 0;
+            prop.MaxOccurrence = maxOccurrence;
             return prop;
         }
 

@@ -104,8 +104,7 @@ namespace VALRINIA.BlockTower
 			Vector3 dropPosition = transform.position;
 
 			// Loops until the block touches the block that was on top when the drop began. If the
-			// lifetime expires or the ground is hit above height zero, the loop still runs on, and
-			// MisplacedBlock can be called again on each frame.
+			// lifetime expires or the ground is hit above height zero, the drop ends as one miss.
 			while (topBlock != collidedBlock) {
 
 				currentLifeTime -= Time.deltaTime;
@@ -115,6 +114,7 @@ namespace VALRINIA.BlockTower
 					StartCoroutine (LateDespawn ());
 					blockCrane.addingHeight = false;
 					gameManager.MisplacedBlock (transform);
+					yield break;
 				}
 
 				dropPosition += (dropSpeed * Vector3.down) * Time.deltaTime;
@@ -127,6 +127,7 @@ namespace VALRINIA.BlockTower
 						StartCoroutine (LateDespawn ());
 						blockCrane.addingHeight = false;
 						gameManager.MisplacedBlock (transform);
+						yield break;
 					}
 				}
 

@@ -86,6 +86,7 @@ namespace VALRINIA.BlockTower
         float currentTime;
         float heightTime;
         float defaultCraneHeight;
+        float defaultBobbleSpeed;
         internal bool addingHeight;
 
         int overrideBlockIndex = -1;
@@ -161,6 +162,7 @@ namespace VALRINIA.BlockTower
             // Read before any bobbing moves the crane; every bob height is an offset from this
             // value.
             defaultCraneHeight = transform.position.y;
+            defaultBobbleSpeed = BobbleSpeed;
 
             currentBlockCreationDelay = BlockCreationDelay;
 
@@ -735,9 +737,8 @@ namespace VALRINIA.BlockTower
                 endHeight = bottomHeight;
             }
 
-            // Re-randomised from its own current value, so the speed drifts by up to
-            // ±BobbleSpeedOffset per cycle.
-            BobbleSpeed = Random.Range(BobbleSpeed - BobbleSpeedOffset, BobbleSpeed + BobbleSpeedOffset);
+            // Drawn around the inspector's speed, within ±BobbleSpeedOffset, each cycle.
+            BobbleSpeed = Random.Range(defaultBobbleSpeed - BobbleSpeedOffset, defaultBobbleSpeed + BobbleSpeedOffset);
         }
 
         /// <summary>

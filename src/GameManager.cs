@@ -252,18 +252,16 @@ namespace VALRINIA.BlockTower
 
 		void SetPropsAvailable (float currentHeight)
 		{
-			// The removal checks index i but always removes the front entry and steps back, so it
-			// only works while the expired props sit at the front in start-height order.
+			// Removes every prop whose end height is passed, wherever it stands in the list.
 			for (int i=0; i < availableProps.Count; i++) {
 
 				if (availableProps [i].ToHeight < currentHeight) {
 				
-					propOccurences.Remove (availableProps [0].name);
-					availableProps.RemoveAt (0);
+					propOccurences.Remove (availableProps [i].name);
+					availableProps.RemoveAt (i);
 					i--;
 				
-				} else
-					break;
+				}
 
 			}
 

@@ -72,6 +72,13 @@ namespace VALRINIA.BlockTower.Tests
             Run(1);
         }
 
+        /// <summary>Drops the next block far beside the tower and waits for the result screen.</summary>
+        public void Miss()
+        {
+            DropAt(5);
+            Run(1.5f);
+        }
+
         public void Dispose() => Console.SetOut(console);
     }
 }
