@@ -82,7 +82,6 @@ namespace UnityEngine
     {
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public float distance { get; internal set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider?.transform;
     }
@@ -126,7 +125,7 @@ namespace UnityEngine
                     continue;
                 nearest = enter;
                 Vector3 normal = face == 0 ? box.transform.rotation * Vector3.right : face == 1 ? box.transform.up : box.transform.rotation * Vector3.forward;
-                hitInfo = new RaycastHit { point = origin + direction * enter, normal = Vector3.Dot(direction, normal) > 0 ? -normal : normal, distance = enter, collider = box };
+                hitInfo = new RaycastHit { point = origin + direction * enter, normal = Vector3.Dot(direction, normal) > 0 ? -normal : normal, collider = box };
             }
             return hitInfo.collider != null;
         }
