@@ -124,7 +124,7 @@ namespace UnityEngine
                 if (inside || face < 0 || enter > exit || enter < 0 || enter >= nearest)
                     continue;
                 nearest = enter;
-                Vector3 normal = face == 0 ? box.transform.rotation * Vector3.right : face == 1 ? box.transform.up : box.transform.rotation * Vector3.forward;
+                Vector3 normal = box.axes[face];
                 hitInfo = new RaycastHit { point = origin + direction * enter, normal = Vector3.Dot(direction, normal) > 0 ? -normal : normal, collider = box };
             }
             return hitInfo.collider != null;
