@@ -57,8 +57,7 @@ namespace VALRINIA.BlockTower.Tests
         /// </summary>
         public void DropAt(float offset)
         {
-            for (int i = 0; Hanging == null && i < 600; i++)
-                Frame();
+            WaitForBlock();
             float last = Hanging.transform.position.x;
             for (int i = 0; i < 1200; i++)
             {
@@ -70,6 +69,13 @@ namespace VALRINIA.BlockTower.Tests
             }
             Tap();
             Run(1);
+        }
+
+        /// <summary>Runs until the next block hangs under the crane, ten seconds at most.</summary>
+        public void WaitForBlock()
+        {
+            for (int i = 0; Hanging == null && i < 600; i++)
+                Frame();
         }
 
         /// <summary>Drops the next block far beside the tower and waits for the result screen.</summary>

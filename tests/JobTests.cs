@@ -75,8 +75,7 @@ namespace VALRINIA.BlockTower.Tests
                 return Math.Abs(crane.position.x - x) * 60;
             }
             float afterBlock = Speed();
-            while (game.Hanging == null)
-                game.Frame();
+            game.WaitForBlock();
             Assert.Equal(game.Crane.EdgeBorder, Math.Abs(crane.position.x), 3);
             float afterBorder = Speed();
             Assert.True(afterBlock > game.Crane.StartSlideSpeed && afterBorder > afterBlock);
@@ -194,8 +193,7 @@ namespace VALRINIA.BlockTower.Tests
             Assert.Equal(pool, effect.transform.parent);
 
             game.DropAt(0);
-            while (game.Hanging == null)
-                game.Frame();
+            game.WaitForBlock();
             Assert.Contains(game.Hanging.transform, prespawned);
             Assert.Same(effect, game.Crane.BlockSlot.GetComponentInChildren<ParticleSystem>());
         }

@@ -46,8 +46,7 @@ namespace VALRINIA.BlockTower.Tests
 
             game.Tap(BlockTowerScene.ContinueButton);
             game.Run(1);
-            while (game.Hanging == null)
-                game.Frame();
+            game.WaitForBlock();
             Assert.StartsWith("Wood", game.Hanging.name);
         }
     }
