@@ -631,8 +631,8 @@ namespace VALRINIA.BlockTower
                 }
 
                 // Runs after the ExitSpeed restore, so the increase per edge applies to the saved
-                // speed.
-                currentSlideSpeed = Mathf.Min(MaxSlideSpeed, currentSlideSpeed += SpeedIncrementPerBorder);
+                // speed, which then keeps it for the next edge.
+                cacheSlideSpeed = currentSlideSpeed = Mathf.Min(MaxSlideSpeed, currentSlideSpeed += SpeedIncrementPerBorder);
             }
         }
 
@@ -925,7 +925,7 @@ namespace VALRINIA.BlockTower
 
                     if (explosionPos == Vector3.zero)
                     {
-                        explosionPos.x = Random.Range(-1, 1);
+                        explosionPos.x = Random.Range(0, 2) == 0 ? -1 : 1;
                     }
 
                     rigidbody.AddExplosionForce(Random.Range(DropExplosionImpact / 1.25f, DropExplosionImpact * 1.25f), block.transform.position - explosionPos, 0);

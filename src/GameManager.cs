@@ -170,8 +170,8 @@ namespace VALRINIA.BlockTower
 
 		public bool GetPointerOnUI ()
 		{
-			// Pointer id 0 checks the first touch or the mouse.
-			pointerOnUI = EventSystem.current.IsPointerOverGameObject (0);
+			// Pointer id 0 checks the first touch; no id checks the mouse.
+			pointerOnUI = EventSystem.current.IsPointerOverGameObject (0) || EventSystem.current.IsPointerOverGameObject ();
 			return pointerOnUI;
 		}
 
@@ -381,7 +381,7 @@ namespace VALRINIA.BlockTower
 			if (particle != null) {
 				// A default, all-zero quaternion means "inherit the parent's rotation", so parent
 				// must be non-null whenever no rotation is passed.
-				poolManager.Spawn (particle.transform, position, rotation == new Quaternion () ? parent.rotation : rotation, parent, particle.duration);
+				poolManager.Spawn (particle.transform, position, rotation.Equals (new Quaternion ()) ? parent.rotation : rotation, parent, particle.duration);
 			}
 		}
 

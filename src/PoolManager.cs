@@ -60,6 +60,9 @@ namespace VALRINIA.BlockTower
                 objectPool.Add(obj, new List<Transform>());
             }
 
+            // A copy destroyed along with a parent outside the pool leaves the list.
+            objectPool[obj].RemoveAll(copy => copy == null);
+
             // Any inactive copy can be reused, including one deactivated by other code. The last
             // inactive copy found is taken.
             for (int i = 0; i < objectPool[obj].Count; i++)

@@ -196,6 +196,12 @@ namespace VALRINIA.BlockTower.Tests
             game.WaitForBlock();
             Assert.Contains(game.Hanging.transform, prespawned);
             Assert.Same(effect, game.Crane.BlockSlot.GetComponentInChildren<ParticleSystem>());
+
+            // A copy kept under a parent that is then destroyed is not handed out again.
+            Transform prefab = game.Manager.BlockSpawned.transform, parent = new GameObject().transform;
+            PoolManager.instance.Despawn(PoolManager.instance.Spawn(prefab, Vector3.zero, Quaternion.identity, parent), false);
+            UnityEngine.Object.Destroy(parent.gameObject);
+            Assert.True(PoolManager.instance.Spawn(prefab, Vector3.zero, Quaternion.identity));
         }
 
         [Fact]

@@ -88,7 +88,14 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        public GameObject gameObject { get; internal set; }
+        GameObject owner;
+
+        // As in Unity, a destroyed component's object can't be read.
+        public GameObject gameObject
+        {
+            get => destroyed ? throw new MissingReferenceException(GetType().Name + " has been destroyed") : owner;
+            internal set => owner = value;
+        }
         public Transform transform => gameObject.transform;
 
         public override string name { get => gameObject.name; set => gameObject.name = value; }
@@ -102,6 +109,11 @@ namespace UnityEngine
                 found = transform.GetChild(i).GetComponentInChildren<T>();
             return found;
         }
+    }
+
+    public class MissingReferenceException : System.Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
     }
 
     public class Behaviour : Component

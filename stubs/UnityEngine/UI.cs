@@ -36,7 +36,7 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>True in a frame whose click the host aimed at a UI object.</summary>
-        public bool IsPointerOverGameObject(int pointerId) => Engine.clickedUI != null;
+        public bool IsPointerOverGameObject(int pointerId = -1) => Engine.clickedUI != null;
     }
 }
 

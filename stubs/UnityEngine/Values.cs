@@ -61,10 +61,11 @@ namespace UnityEngine
             return v + q.w * t + Vector3.Cross(u, t);
         }
 
-        // Two all-zero quaternions are equal too, as the game's default-rotation checks expect.
-        public static bool operator ==(Quaternion a, Quaternion b) => (a.x == b.x && a.y == b.y && a.z == b.z && a.w == b.w) || Dot(a, b) > 0.999999f;
+        // As in Unity, == compares rotations by their dot product, so the all-zero quaternion
+        // equals nothing; Equals compares the components.
+        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-        public override bool Equals(object other) => other is Quaternion q && this == q;
+        public override bool Equals(object other) => other is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
