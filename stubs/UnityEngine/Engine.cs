@@ -54,7 +54,7 @@ namespace UnityEngine
             List<MonoBehaviour> behaviours = objects.Where(o => o.running).SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList();
             foreach (MonoBehaviour behaviour in behaviours)
             {
-                if (!behaviour.started && behaviour.enabled && behaviour.gameObject.running)
+                if (!behaviour.started && behaviour.enabled && !behaviour.destroyed && behaviour.gameObject.running)
                 {
                     behaviour.started = true;
                     Call(behaviour, "Start");
