@@ -658,11 +658,11 @@ namespace VALRINIA.BlockTower
                 // One swing takes 1/SwaySpeed seconds (2 s at 0.5).
                 currentTime += Time.deltaTime * SwaySpeed;
 
-                float sine = currentTime / 1;
+                float easedTime = currentTime;
                 // Smoothstep t²(3−2t) eases in and out. t 0.25 gives 0.15625.
-                sine = sine * sine * (3f - 2f * sine);
+                easedTime = easedTime * easedTime * (3f - 2f * easedTime);
 
-                transform.rotation = Quaternion.Lerp(startSway, endSway, sine);
+                transform.rotation = Quaternion.Lerp(startSway, endSway, easedTime);
             }
             else
             {
@@ -675,10 +675,10 @@ namespace VALRINIA.BlockTower
             {
                 heightTime += Time.deltaTime * BobbleSpeed;
 
-                float sine = heightTime / 1;
-                sine = sine * sine * (3f - 2f * sine);
+                float easedTime = heightTime;
+                easedTime = easedTime * easedTime * (3f - 2f * easedTime);
 
-                transform.position = Vector3.Lerp(startHeight, endHeight, sine);
+                transform.position = Vector3.Lerp(startHeight, endHeight, easedTime);
             }
             else
             {
