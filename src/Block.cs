@@ -164,7 +164,7 @@ namespace VALRINIA.BlockTower
 					transform.rotation = Quaternion.Lerp (blockStartRotation, Quaternion.identity, allignTime);
 				}
 
-				Rotate3D rotateIt = transform.transform.GetComponent<Rotate3D> ();
+				Rotate3D rotateIt = transform.GetComponent<Rotate3D> ();
 				if (rotateIt) {
 					rotateIt.enabled = true;
 				}

@@ -39,7 +39,7 @@ namespace VALRINIA.BlockTower
 
         public Transform Spawn(Transform obj, Vector3 pos, Quaternion rot)
         {
-            return Spawn(obj, pos, rot, obj.transform, 0);
+            return Spawn(obj, pos, rot, obj, 0);
         }
 
         public Transform Spawn(Transform obj, Vector3 pos, Quaternion rot, Transform parent)
@@ -84,7 +84,7 @@ namespace VALRINIA.BlockTower
 
             // Passing the prefab itself as parent means the parent is left as it is. A reused copy
             // then stays under the pool, and a new copy stays at the root.
-            if (parent != obj.transform)
+            if (parent != obj)
             {
                 newObj.parent = parent;
             }
