@@ -6,8 +6,8 @@ using Xunit;
 
 namespace VALRINIA.BlockTower.Tests
 {
-    /// <summary>One short test a job, through the example's scene.</summary>
-    public class JobTests
+    /// <summary>What the game does, one test each, through the example's scene.</summary>
+    public class GameplayTests
     {
         [Fact]
         public void StartShowsTheSavedCashAndHangsABlock()

@@ -5,8 +5,11 @@ using Xunit;
 
 namespace VALRINIA.BlockTower.Tests
 {
-    /// <summary>The faults that the first commit's comments told of, and the jobs they sit in.</summary>
-    public class FaultTests
+    /// <summary>
+    /// Faults once mended: a miss ending the run more than once, props kept past their height, the
+    /// bobbing speed drifting off.
+    /// </summary>
+    public class RegressionTests
     {
         [Theory]
         [InlineData(false)]
